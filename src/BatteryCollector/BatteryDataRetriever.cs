@@ -1,9 +1,9 @@
 using Torritix.TechHub.Common.Utilities.Helpers;
 using Torritix.TechHub.Datatypes;
-using Torritix.TechHub.Datatypes.BatteryAnalyticsData.Types;
-using Torritix.TechHub.Datatypes.BatteryDynamicData.Types;
-using Torritix.TechHub.Datatypes.BatteryStaticData.Types;
+using static Torritix.TechHub.Datatypes.BatteryDynamicData.Types;
+using static Torritix.TechHub.Datatypes.BatteryStaticData.Types;
 using Torritix.TechHub.Plugins.CommonPlatformServices.Interfaces;
+using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using Google.Protobuf;
 using Google.Protobuf.WellKnownTypes;
@@ -77,7 +77,7 @@ namespace Torritix.TechHub.Plugins
                 T result = primary.Invoke();
                 if (result != null)
                 {
-                    Type t = typeof(T);
+                    System.Type t = typeof(T);
 
                     if (t.Equals(typeof(string)) && !string.IsNullOrWhiteSpace(result.ToString()))
                     {

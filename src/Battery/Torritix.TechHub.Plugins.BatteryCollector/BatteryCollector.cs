@@ -8,12 +8,10 @@ using Torritix.Client.Framework.Plugin.Metadata;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.Attributes;
 using Torritix.TechHub.Common.Exceptions;
-using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
 using Torritix.TechHub.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Datatypes;
 using Torritix.TechHub.Plugins.CommonPlatformServices.Interfaces;
 using Torritix.TechHub.Sdk.Common.Identifiers;
-using Torritix.TechHub.Sdk.Exceptions;
 
 namespace Torritix.TechHub.Plugins
 {
