@@ -352,7 +352,7 @@ namespace Torritix.TechHub.Plugins
             }
 
             List<byte> trunkData = [];
-            int index = 33;
+            int index = 3;
             while (value > 0)
             {
                 trunkData.AddRange(new Span<byte>(inRawData, index, Math.Min(29, value)).ToArray());
@@ -389,7 +389,7 @@ namespace Torritix.TechHub.Plugins
                         
                         BatteryAnalyticsDataEx batteryAnalyticsDataEx = new()
                         {
-                            ItemId = new ($"Battery_{loc}"),
+                            ItemId = GetBatteryItemId(battery),
                             CollectionTime = DateTimeOffset.UtcNow,
                             Info = new BatteryAnalyticsData()
                             {

@@ -65,15 +65,48 @@ public class BatteryCollectorTests
     [Fact]
     public void CollectsAnalyticsData()
     {
-        byte[] raw = new byte[96];
+        byte[] data = Enumerable.Range(1, 40).Select(i => (byte)i).ToArray();
+        byte[] raw = new byte[64];
+        raw[0] = 0xA1;
         raw[1] = 40;
+        raw[32] = 0xA2;
+        raw[33] = 0xFF;
+        data.AsSpan(0, 29).CopyTo(raw.AsSpan(3));
+        data.AsSpan(29).CopyTo(raw.AsSpan(35));
         var battery = MainBattery();
         battery.RawAnalytics = raw;
 
         var item = Assert.Single(CollectFromBatteries<BatteryAnalyticsData>(battery));
 
         Assert.Equal(new ItemId("Battery_Main"), item.ItemId);
+        Assert.Equal(data, item.Data.Analytics.ToByteArray());
         Assert.Equal(raw, item.Data.RawAnalytics.ToByteArray());
+    }
+
+    [Theory]
+    [InlineData(20, 10)]
+    [InlineData(32, 40)]
+    public void RawAnalyticsTooShortGiveNoAnalyticsButAreStillReported(int size, byte length)
+    {
+        byte[] raw = new byte[size];
+        raw[1] = length;
+        var battery = MainBattery();
+        battery.RawAnalytics = raw;
+
+        var item = Assert.Single(CollectFromBatteries<BatteryAnalyticsData>(battery));
+
+        Assert.Null(item.Data.Analytics);
+        Assert.Equal(raw, item.Data.RawAnalytics.ToByteArray());
+    }
+
+    [Fact]
+    public void UnknownLocationBatterysAnalyticsAreFoundByItsStaticDataItemId()
+    {
+        object[] plugins = [new CommonPlatformServicesPlugin { Batteries = [new Battery { BatteryInstanceId = "BAT1", ManufactureDate = Made }] }];
+
+        var itemId = Assert.Single(Collect<BatteryStaticData>(plugins)).ItemId;
+
+        Assert.Single(Collect<BatteryAnalyticsData>(plugins, itemId));
     }
 
     [Fact]
