@@ -351,16 +351,16 @@ namespace Torritix.TechHub.Plugins
                 return null;
             }
 
-            List<byte> trunkData = [];
+            List<byte> chunkData = [];
             int index = 3;
             while (value > 0)
             {
-                trunkData.AddRange(new Span<byte>(inRawData, index, Math.Min(29, value)).ToArray());
+                chunkData.AddRange(new Span<byte>(inRawData, index, Math.Min(29, value)).ToArray());
                 value -= 29;
                 index += 32;
             }
 
-            return trunkData.ToArray();
+            return chunkData.ToArray();
         }
 
         /// <summary>
@@ -385,7 +385,7 @@ namespace Torritix.TechHub.Plugins
                     {
                         BatteryLocation loc = battery.BatteryLocation;
                         byte[] inRawData = battery.GetBatteryRawAnalytics();
-                        byte[] trunkData = GetBatteryAnalyticsFromRawData(inRawData);
+                        byte[] chunkData = GetBatteryAnalyticsFromRawData(inRawData);
                         
                         BatteryAnalyticsDataEx batteryAnalyticsDataEx = new()
                         {
@@ -393,7 +393,7 @@ namespace Torritix.TechHub.Plugins
                             CollectionTime = DateTimeOffset.UtcNow,
                             Info = new BatteryAnalyticsData()
                             {
-                                Analytics    = (trunkData != null && trunkData.Length != 0) ? ByteString.CopyFrom(trunkData)  : null,
+                                Analytics    = (chunkData != null && chunkData.Length != 0) ? ByteString.CopyFrom(chunkData)  : null,
                                 RawAnalytics = (inRawData != null && inRawData.Length != 0) ? ByteString.CopyFrom(inRawData) : null
                             }
                         };
