@@ -196,7 +196,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception exp)
             {
-                _log.Error("Failure during the collection of Battery information.").Debug(exp, $"{nameof(CreateBatteryStaticDataEx)}: An exception occurred while collecting Info");
+                _log.Error(BatteryCollector.ErrorMessage).Debug(exp, $"{nameof(CreateBatteryStaticDataEx)}: An exception occurred while collecting Info");
                 return null;
             }
         }
@@ -222,7 +222,7 @@ namespace Torritix.TechHub.Plugins
                     var b = CreateBatteryStaticDataEx(battery);
                     if (b == null)
                     {
-                        _log.Error("Failure during the collection of Battery information.").Debug($"{nameof(GetBatteryStaticInformation)}: Fail to get battery data, skip to next.");
+                        _log.Error(BatteryCollector.ErrorMessage).Debug($"{nameof(GetBatteryStaticInformation)}: Fail to get battery data, skip to next.");
                         continue;
                     }
 
@@ -233,7 +233,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception exp)
             {
-                _log.Error("Failure during the collection of Battery information.").Debug(exp, $"{nameof(GetBatteryStaticInformation)}: An exception occurred.");
+                _log.Error(BatteryCollector.ErrorMessage).Debug(exp, $"{nameof(GetBatteryStaticInformation)}: An exception occurred.");
                 return null;
             }
         }
@@ -288,7 +288,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception exp)
             {
-                _log.Error("Failure during the collection of Battery information.").Debug(exp, $"{nameof(CreateBatteryDynamicDataEx)}: An exception occurred while collecting Info");
+                _log.Error(BatteryCollector.ErrorMessage).Debug(exp, $"{nameof(CreateBatteryDynamicDataEx)}: An exception occurred while collecting Info");
                 return null;
             }
         }
@@ -314,7 +314,7 @@ namespace Torritix.TechHub.Plugins
                     var b = CreateBatteryDynamicDataEx(battery);
                     if (b == null)
                     {
-                        _log.Error("Failure during the collection of Battery information.").Debug($"{nameof(GetBatteryDynamicInformation)}: Fail to get battery data at location, skip to next.");
+                        _log.Error(BatteryCollector.ErrorMessage).Debug($"{nameof(GetBatteryDynamicInformation)}: Fail to get battery data at location, skip to next.");
                         continue;
                     }
 
@@ -325,7 +325,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception exp)
             {
-                _log.Error("Failure during the collection of Battery information.").Debug(exp, $"{nameof(GetBatteryDynamicInformation)}: An exception occurred.");
+                _log.Error(BatteryCollector.ErrorMessage).Debug(exp, $"{nameof(GetBatteryDynamicInformation)}: An exception occurred.");
                 return null;
             }
         }
@@ -335,7 +335,7 @@ namespace Torritix.TechHub.Plugins
             // check if hex data length is smaller than 32.
             if (inRawData == null || inRawData.Length < 32)
             {
-                _log.Error("Failure during the collection of Battery information.").Debug($"{nameof(GetBatteryAnalyticsFromRawData)}: The battery analytics data is too small or empty.");
+                _log.Error(BatteryCollector.ErrorMessage).Debug($"{nameof(GetBatteryAnalyticsFromRawData)}: The battery analytics data is too small or empty.");
                 return null;
             }
 
@@ -347,7 +347,7 @@ namespace Torritix.TechHub.Plugins
 
             if (smbiosAnalyticsDataSize > inRawData.Length)
             {
-                _log.Error("Failure during the collection of Battery information.").Debug($"{nameof(GetBatteryAnalyticsFromRawData)}: The size of battery analytics data({inRawData.Length}) is less than expected({smbiosAnalyticsDataSize}).");
+                _log.Error(BatteryCollector.ErrorMessage).Debug($"{nameof(GetBatteryAnalyticsFromRawData)}: The size of battery analytics data({inRawData.Length}) is less than expected({smbiosAnalyticsDataSize}).");
                 return null;
             }
 
@@ -402,7 +402,7 @@ namespace Torritix.TechHub.Plugins
                     }
                     catch (Exception exp)
                     {
-                        _log.Error("Failure during the collection of Battery information.").Debug(exp, $"{nameof(GetBatteryAnalytics)}: An exception occurred while collecting Info");
+                        _log.Error(BatteryCollector.ErrorMessage).Debug(exp, $"{nameof(GetBatteryAnalytics)}: An exception occurred while collecting Info");
                     }
                 }
 
@@ -410,7 +410,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception exp)
             {
-                _log.Error("Failure during the collection of Battery information.").Debug(exp, $"{nameof(GetBatteryAnalytics)}: An exception occurred.");
+                _log.Error(BatteryCollector.ErrorMessage).Debug(exp, $"{nameof(GetBatteryAnalytics)}: An exception occurred.");
                 return null;
             }
         }
