@@ -250,7 +250,6 @@ namespace Torritix.TechHub.Plugins
                 string battStatus = string.Empty;
                 TryGet(() => battStatus = battery.GetStatus(), nameof(IBattery.GetStatus));
 
-                BatteryLocation loc = battery.BatteryLocation;
                 BatteryDynamicData info = new()
                 {
                     ChargeStatus = PowerStatusHelper.GetCurrentPowerStatus(),
@@ -268,8 +267,7 @@ namespace Torritix.TechHub.Plugins
                 TryGet(() => info.FullChargeCapacityInmAh = battery.GetFullChargeCapacity(CapacityUnits.Mah), $"{nameof(IBattery.GetFullChargeCapacity)} with Mah");
                 TryGet(() => info.FullChargeCapacityInmWh = battery.GetFullChargeCapacity(CapacityUnits.Mwh), $"{nameof(IBattery.GetFullChargeCapacity)} with Mwh");
 
-                BatteryDynamicData b = info;
-                b.ChargingMode =    info.ManufacturerAccessCode is uint v
+                info.ChargingMode = info.ManufacturerAccessCode is uint v
                                 ? ((v & 0x0708) == 0x0708 ? BatteryDynamicData.Types.ChargingModes.Rapid
                                 : ((v & 0x0008) == 0x0008 ? BatteryDynamicData.Types.ChargingModes.Standard 
                                 : BatteryDynamicData.Types.ChargingModes.Adapter))
@@ -383,7 +381,6 @@ namespace Torritix.TechHub.Plugins
                 {
                     try
                     {
-                        BatteryLocation loc = battery.BatteryLocation;
                         byte[] inRawData = battery.GetBatteryRawAnalytics();
                         byte[] chunkData = GetBatteryAnalyticsFromRawData(inRawData);
                         
